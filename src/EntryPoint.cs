@@ -96,6 +96,13 @@ namespace LanvaTia
             {
                 return null;
             }
+            // A library already loaded, by Main or an earlier resolve, is handed back rather than
+            // loaded again as a second copy.
+            Assembly loadedAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => assembly.GetName().Name == assemblyShortName);
+            if (loadedAssembly != null)
+            {
+                return loadedAssembly;
+            }
             using (Stream stream = executingAssembly.GetManifestResourceStream($@"LanvaTia.EmbeddedAssemblies.{assemblyShortName}.dll"))
 			{
 				if (stream != null)

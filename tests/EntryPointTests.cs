@@ -53,6 +53,8 @@ namespace LanvaTia.Tests
             {
                 Assert.NotNull(resolve(null, new ResolveEventArgs(name)).GetType("LanvaTiaUI.UiProxy"));
             }
+            // A library asked for again is the copy already loaded, not a second one.
+            Assert.Same(resolve(null, new ResolveEventArgs("LanvaTiaUI")), resolve(null, new ResolveEventArgs("LanvaTiaUI")));
             Assert.Null(resolve(null, new ResolveEventArgs("LanvaTiaMissing")));
         }
     }
